@@ -1,0 +1,10 @@
+namespace libBTLESensor
+{
+	public enum MFTSensorBTLEState
+	{
+		Disconnected,
+		Scanning,
+		Connected,
+		InvalidAddress
+	}
+}
