@@ -84,6 +84,8 @@ namespace Windows.Devices.Bluetooth.Advertisement
 			BluetoothLEAdvertisementWatcher[] started;
 			lock (sStarted) started = sStarted.ToArray ();
 			foreach (var watcher in started) {
+				// A watcher that a handler stopped during this send gets nothing more.
+				lock (sStarted) if (!sStarted.Contains (watcher)) continue;
 				watcher.Received?.Invoke (watcher, new BluetoothLEAdvertisementReceivedEventArgs { BluetoothAddress = address, Advertisement = new BluetoothLEAdvertisement { LocalName = name } });
 			}
 		}
