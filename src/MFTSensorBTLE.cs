@@ -12,6 +12,7 @@ namespace libBTLESensor.Windows10
 	public sealed class MFTSensorBTLE : MFTSensorBTLEBase
 	{
 		private BluetoothLEAdvertisementWatcher mDeviceWatcher;
+		private BluetoothLEDevice mDevice;
 		private HashSet<ulong> mDevices = new HashSet<ulong> ();
 		private GattDeviceService mCoordiService;
 		private GattDeviceService mBatteryService;
@@ -48,6 +49,7 @@ namespace libBTLESensor.Windows10
 				LogD ("device watcher: started");
 			} catch {
 				LogE ("failed to start device watcher!");
+				SetState (MFTSensorBTLEState.Disconnected, "failed to start device watcher!");
 			}
 		}
 
@@ -99,9 +101,10 @@ namespace libBTLESensor.Windows10
 			LogD ("enter open thread");
 			var stopwatch = new Stopwatch ();
 			stopwatch.Start ();
+			BluetoothLEDevice device = null;
 			try {
 
-				var device = await BluetoothLEDevice.FromBluetoothAddressAsync (addr);
+				device = await BluetoothLEDevice.FromBluetoothAddressAsync (addr);
 				if (device != null) {
 					LogD ("discovered device");
 				} else {
@@ -116,8 +119,9 @@ namespace libBTLESensor.Windows10
 				}
 
 				// Services from an earlier attempt are released before new ones are stored, so the
-				// four fields always belong to one device.
+				// five fields always belong to one device.
 				DisposeServices ();
+				mDevice = device;
 				if (servicesResult.Services.Count == 0) {
 					throw new Exception ("GONE: failed to discover services");
 				}
@@ -151,6 +155,12 @@ namespace libBTLESensor.Windows10
 					// exception.
 					if (mCoordiService != null && mBatteryService != null) {
 						break;
+					}
+				}
+				// Services that are not kept are released at once.
+				foreach (var service in servicesResult.Services) {
+					if (service != mCoordiService && service != mBatteryService) {
+						service.Dispose ();
 					}
 				}
 				if (mCoordiService == null) {
@@ -195,6 +205,7 @@ namespace libBTLESensor.Windows10
 				StopDeviceWatcher ();
 
 			} catch (Exception ex) {
+				mDevice = device;
 				DisposeServices ();
 				LogE (ex.Message);
 				// A "GONE" failure leaves the state as it is, with no disconnect report. A
@@ -224,13 +235,21 @@ namespace libBTLESensor.Windows10
 		private void DisposeServices ()
 		{
 			// The fields are cleared first, so they read as disconnected even if Dispose throws.
-			// Each Dispose has its own try block, so one failure does not skip the other.
+			// Each Dispose has its own try block, so one failure does not skip the others.
+			if (mCoordiChar != null) {
+				mCoordiChar.ValueChanged -= OnCoordinateChanged;
+			}
+			if (mBatteryChar != null) {
+				mBatteryChar.ValueChanged -= OnBatteryLevelChanged;
+			}
 			mCoordiChar = null;
 			mBatteryChar = null;
 			var prevCoordiService = mCoordiService;
 			var prevBatteryService = mBatteryService;
+			var prevDevice = mDevice;
 			mCoordiService = null;
 			mBatteryService = null;
+			mDevice = null;
 			try {
 				if (prevCoordiService != null) {
 					prevCoordiService.Dispose ();
@@ -240,6 +259,12 @@ namespace libBTLESensor.Windows10
 			try {
 				if (prevBatteryService != null) {
 					prevBatteryService.Dispose ();
+				}
+			} catch (Exception) {
+			}
+			try {
+				if (prevDevice != null) {
+					prevDevice.Dispose ();
 				}
 			} catch (Exception) {
 			}

@@ -94,7 +94,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
 namespace Windows.Devices.Bluetooth
 {
-	public sealed class BluetoothLEDevice
+	public sealed class BluetoothLEDevice : IDisposable
 	{
 		private static readonly Dictionary<ulong, BluetoothLEDevice> sInRange = new Dictionary<ulong, BluetoothLEDevice> ();
 		private ulong mAddress;
@@ -123,6 +123,13 @@ namespace Windows.Devices.Bluetooth
 		}
 
 		public Task<GattDeviceServicesResult> GetGattServicesAsync () => Task.FromResult (mServices);
+
+		/// <summary>
+		/// True once the connect's device object is released, as it must be to free the connection.
+		/// </summary>
+		public bool Disposed { get; private set; }
+
+		public void Dispose () => Disposed = true;
 	}
 }
 

@@ -85,9 +85,10 @@ namespace libBTLESensor.Tests
 		[Fact]
 		public void OpenConnectsAndReadsBatteryLevel ()
 		{
-			Advertise (0x0A2B3C4D5E6F, "MFT-Pen", Services (MFTSensorBTLEBase.MFT_DATA_CHAR_V2));
+			var device = Advertise (0x0A2B3C4D5E6F, "MFT-Pen", Services (MFTSensorBTLEBase.MFT_DATA_CHAR_V2));
 			Wait ("Battery 90");
 			Assert.Equal (new[] { "Scanning", "ShouldConnect 0A2B3C4D5E6F Pen", "Connected", "Battery 90" }, Logged ());
+			Assert.False (device.Disposed);
 		}
 
 		[Theory]
@@ -129,13 +130,14 @@ namespace libBTLESensor.Tests
 		[InlineData (0x43, 0, true, null)]
 		public void ConnectFailureIsReported (ulong address, int serviceCount, bool batteryNotifies, string state)
 		{
-			Advertise (address, "MFT-Pen", Services (MFTSensorBTLEBase.MFT_DATA_CHAR_V2, batteryNotifies) [..serviceCount]);
+			var device = Advertise (address, "MFT-Pen", Services (MFTSensorBTLEBase.MFT_DATA_CHAR_V2, batteryNotifies) [..serviceCount]);
 			var expected = new List<string> { "Scanning", "ShouldConnect " + address.ToString ("X12") + " Pen" };
 			if (state != null) {
 				Wait (state);
 				expected.Add (state);
 			}
 			Assert.Equal (expected, Logged ());
+			Assert.True (device.Disposed);
 		}
 
 		[Fact]
@@ -151,6 +153,7 @@ namespace libBTLESensor.Tests
 			mData.SetValue (new byte [6]);
 			mBattery.SetValue (new byte[] { 42 });
 			Assert.Equal (new[] { "Scanning", "Scanning", "ShouldConnect 000000000051 Pen", "Connected", "Battery 90" }, Logged ());
+			Assert.True (device.Disposed);
 		}
 	}
 }
